@@ -33,10 +33,10 @@ public static class Program
 
         try
         {
-            Log("Calling Bootstrap.Initialize(0x00010006)...");
+            Log("Calling Bootstrap.Initialize(0x00010008)...");
             // Must succeed before any WinUI type is touched; on failure Main returns early, so the
             // Shutdown in finally below only runs after a successful Initialize.
-            Bootstrap.Initialize(0x00010006);
+            Bootstrap.Initialize(0x00010008);
             Log("Bootstrap.Initialize succeeded");
         }
         catch (Exception ex)
