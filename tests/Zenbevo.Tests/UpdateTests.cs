@@ -1,0 +1,39 @@
+using Microsoft.Extensions.Time.Testing;
+
+namespace Zenbevo.Tests;
+
+public class UpdateTests
+{
+    [Fact]
+    public async Task NewerVersionIsDownloadedAndInstalled()
+    {
+        byte[]? installed = null;
+        var updates = TestApp.Create(new FakeTimeProvider(), runInstaller: path => installed = File.ReadAllBytes(path)).UpdateManager;
+        var progress = new List<int>();
+        updates.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(updates.DownloadProgress)) progress.Add(updates.DownloadProgress);
+        };
+
+        await updates.CheckForUpdatesAsync();
+        Assert.True(updates.UpdateAvailable);
+        Assert.Equal("1.1.0", updates.LatestVersion);
+
+        await updates.DownloadAndInstallAsync();
+        Assert.Equal(100, progress[^1]);
+        Assert.Equal(progress.Order(), progress);
+        Assert.False(updates.IsDownloading);
+        var served = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "downloads", "zenbevo-setup-1.1.0.exe"));
+        Assert.Equal(served, installed);
+    }
+
+    [Theory]
+    [InlineData("1.1.0")]
+    [InlineData("1.10.0")]
+    public async Task SameOrOlderVersionIsNotOffered(string current)
+    {
+        var updates = TestApp.Create(new FakeTimeProvider(), version: current).UpdateManager;
+        await updates.CheckForUpdatesAsync();
+        Assert.False(updates.UpdateAvailable);
+    }
+}
