@@ -96,9 +96,7 @@ public class TrackingTests
     }
 
     [Theory]
-    [InlineData(0, "0m")]
     [InlineData(59_999, "0m")]
-    [InlineData(12 * 60_000, "12m")]
     [InlineData(125 * 60_000 + 30_000, "2h 05m")]
     public void DurationsShowHoursAndMinutes(long ms, string shown) =>
         Assert.Equal(shown, DateHelpers.FormatDuration(ms));

@@ -73,6 +73,8 @@ public sealed class MeetingRecorder : ObservableObject
     public async Task StopRecordingAsync()
     {
         if (_waveIn is not { } waveIn) return;
+        // A new recording may start while this one uploads, so its file and app are kept here.
+        var (path, app) = (_path, _app);
         _clock!.Dispose();
         waveIn.StopRecording();
         await _stopped!;
@@ -86,8 +88,8 @@ public sealed class MeetingRecorder : ObservableObject
             string id;
             using (var form = new MultipartFormDataContent())
             {
-                form.Add(new StreamContent(File.OpenRead(_path)), "file", "recording.wav");
-                form.Add(new StringContent(_app), "app");
+                form.Add(new StreamContent(File.OpenRead(path)), "file", "recording.wav");
+                form.Add(new StringContent(app), "app");
                 id = (await _api.PostAsync<RecordingAnswer>("api/recordings", form)).Id;
             }
             RecordingAnswer answer;
@@ -102,7 +104,7 @@ public sealed class MeetingRecorder : ObservableObject
         finally
         {
             ProcessingStatus = null;
-            File.Delete(_path);
+            File.Delete(path);
         }
     }
 

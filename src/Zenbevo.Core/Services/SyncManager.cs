@@ -66,8 +66,7 @@ public sealed class SyncManager : ObservableObject
             if (batch.Length == 0) return;
             try
             {
-                (await _api.SendAsync(HttpMethod.Post, "api/events",
-                    System.Net.Http.Json.JsonContent.Create(batch, options: ApiClient.Json))).Dispose();
+                await _api.PostAsync<JsonElement>("api/events", batch);
             }
             catch (HttpRequestException)
             {
