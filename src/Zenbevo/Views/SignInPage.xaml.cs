@@ -45,10 +45,10 @@ public sealed partial class SignInPage : Page
 
     private void PasswordBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key == Windows.System.VirtualKey.Enter)
+        if (e.Key == Windows.System.VirtualKey.Enter && SignInBtn.IsEnabled)
         {
-            // Enter reuses the button handler; SignIn_Click reads only the text fields, not its
-            // sender or args.
+            // Enter reuses the button handler, and like the button it does nothing while a sign-in
+            // is pending; SignIn_Click reads only the text fields, not its sender or args.
             SignIn_Click(sender, e);
         }
     }
