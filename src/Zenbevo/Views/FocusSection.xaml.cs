@@ -17,7 +17,8 @@ public sealed partial class FocusSection : UserControl
             App.State.Pomodoro.PropertyChanged += OnPomodoroChanged;
             UpdateState();
         };
-        Unloaded += (_, _) =>         {
+        Unloaded += (_, _) =>
+        {
             App.State.Pomodoro.PropertyChanged -= OnPomodoroChanged;
         };
     }
